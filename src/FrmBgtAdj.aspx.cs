@@ -11,6 +11,162 @@ namespace UI.Budget.Web
 {
     public partial class FrmBgtAdj : System.Web.UI.Page
     {
+        protected DataTable objPlanDT;
+        protected DataTable objDepDT;
+
+        // The year of the date in TBDate.
+        private int intDefYear
+        {
+            get { return Convert.ToDateTime(TBDate.Text).Year; }
+        }
+
+        protected void Page_Load(object sender, System.EventArgs e)
+        {
+            if (!IsPostBack)
+            {
+                LBBudgetNo.Text = Request.QueryString["bgsNo"];
+                TBDate.Text = System.DateTime.Today.ToString("yyyy/MM/dd");
+                DataGrid1.DataSource = GetDataTable(" Select Distinct bgtYear From bgtBudget Where bgsNo=@parBgsNo Order By bgtYear Desc ", 0);
+                DataGrid1.DataBind();
+                DataGrid1.SelectedIndex = 0;
+                LoadBudget();
+            }
+        }
+
+        private DataTable GetDataTable(string parSql, object parYear)
+        {
+            SqlDataAdapter objDA = new SqlDataAdapter(parSql, System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
+            objDA.SelectCommand.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parBgsNo", System.Data.SqlDbType.Int));
+            objDA.SelectCommand.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtYear", System.Data.SqlDbType.SmallInt));
+            objDA.SelectCommand.Parameters["@parBgsNo"].Value = LBBudgetNo.Text;
+            objDA.SelectCommand.Parameters["@parbgtYear"].Value = parYear;
+            DataTable objDT = new DataTable("DT");
+            objDA.Fill(objDT);
+            return objDT;
+        }
+
+        // Loads the budget lines and month amounts of the year selected in DataGrid1 (intDefYear
+        // when the set has no years) into ViewState and shows them.
+        private void LoadBudget()
+        {
+            object objYear = intDefYear;
+            if (DataGrid1.Items.Count > 0)
+            {
+                objYear = Strings.Trim(DataGrid1.Items[DataGrid1.SelectedIndex].Cells[1].Text);
+            }
+            ViewState["BudgetDT"] = GetDataTable(" Select * From bgtBudget Where bgsNo=@parBgsNo And bgtYear=@parbgtYear Order By bgtNo ", objYear);
+            ViewState["MonthDT"] = GetDataTable(" Select M.* From bgtMonth M Inner Join bgtBudget B On B.bgtYear = M.bgtYear And B.bgtNo = M.bgtNo "
+                + " Where B.bgsNo=@parBgsNo And B.bgtYear=@parbgtYear Order By M.bgtNo, M.bgtmMonth ", objYear);
+            BindGrid2();
+            BindDataList();
+        }
+
+        private void BindGrid2()
+        {
+            objPlanDT = GetDataTable(" Select bgtPlanCode, bgtPlanName From bgtPlan Order By bgtPlanCode ", 0);
+            objDepDT = GetDataTable(" Select bgtDepCode, bgtDepName From bgtDep Order By bgtDepCode ", 0);
+            DataGrid2.DataSource = ViewState["BudgetDT"];
+            DataGrid2.DataBind();
+        }
+
+        private void BindDataList()
+        {
+            DataList1.DataSource = ViewState["MonthDT"];
+            DataList1.DataBind();
+        }
+
+        // The dropdown values of each DataGrid2 row go back into its BudgetDT row.
+        private void SaveGrid2Data()
+        {
+            DataTable objBudgetDT = (DataTable)ViewState["BudgetDT"];
+            for (int intRow = 0; intRow <= DataGrid2.Items.Count - 1; intRow++)
+            {
+                objBudgetDT.Rows[intRow]["bgtPlanCode"] = ((DropDownList)DataGrid2.Items[intRow].FindControl("DDLdgPlan")).SelectedValue;
+                objBudgetDT.Rows[intRow]["bgtDepCode"] = ((DropDownList)DataGrid2.Items[intRow].FindControl("DDLdgBgtDep")).SelectedValue;
+            }
+            BindGrid2();
+        }
+
+        // The typed month amounts go back into MonthDT, one DataList item a row.
+        private void SaveDataListData()
+        {
+            DataTable objMonthDT = (DataTable)ViewState["MonthDT"];
+            for (int intRow = 0; intRow <= DataList1.Items.Count - 1; intRow++)
+            {
+                objMonthDT.Rows[intRow]["bgtmMoney"] = Microsoft.VisualBasic.Conversion.Val(((TextBox)DataList1.Items[intRow].FindControl("TBMoney")).Text);
+            }
+            BindDataList();
+        }
+
+        protected void DataGrid1_SelectedIndexChanged(object sender, System.EventArgs e)
+        {
+            LoadBudget();
+        }
+
+        protected void BTSave_Click(object sender, System.EventArgs e)
+        {
+            SaveGrid2Data();
+            SaveDataListData();
+            System.Data.SqlClient.SqlConnection objSqlCn = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
+            objSqlCn.Open();
+            System.Data.SqlClient.SqlTransaction objSqlTrans = objSqlCn.BeginTransaction();
+            System.Data.SqlClient.SqlCommand objSqlCm = new System.Data.SqlClient.SqlCommand("", objSqlCn, objSqlTrans);
+            try
+            {
+                UpdateDeletegbgtMonth(objSqlCm);
+                UpdateDeletegbgtBudget(objSqlCm);
+                UpdateAddgbgtBudget(objSqlCm);
+                UpdateAddgbgtMonth(objSqlCm);
+                CheckOverBudgetAfterSave(((DataTable)ViewState["BudgetDT"]).Copy(), objSqlCn, objSqlTrans);
+                objSqlTrans.Commit();
+                MyWebTools.WebMsgBox.Show("存檔完成");
+            }
+            catch (Exception ex)
+            {
+                objSqlTrans.Rollback();
+                MyWebTools.WebMsgBox.Show(ex.Message);
+            }
+            finally
+            {
+                objSqlCn.Close();
+            }
+        }
+
+        private void UpdateAddgbgtBudget(System.Data.SqlClient.SqlCommand parSqlCm)
+        {
+            if (parSqlCm.Parameters.Count > 0)
+            {
+                parSqlCm.Parameters.Clear();
+            }
+            parSqlCm.CommandText = " Insert Into bgtBudget ( bgtYear, bgtNo, bgsNo, bgtDepCode, bgtWorkUnitNo, bgtBgtSourceCode, bgtAccKind, bgtOutlayYear, bgtBizCode, bgtPlanCode, bgtOutlayCode, bgtKind, bgtMoney) "
+                + "Values (@parbgtYear, @parbgtNo, @parbgsNo, @parbgtDepCode, @parbgtWorkUnitNo, @parbgtBgtSourceCode, @parbgtAccKind, @parbgtOutlayYear, @parbgtBizCode, @parbgtPlanCode, @parbgtOutlayCode, @parbgtKind, @parbgtMoney) ";
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtYear", System.Data.SqlDbType.SmallInt));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtNo", System.Data.SqlDbType.Int));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgsNo", System.Data.SqlDbType.Int));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtDepCode", System.Data.SqlDbType.VarChar, 10));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtWorkUnitNo", System.Data.SqlDbType.VarChar, 10));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtBgtSourceCode", System.Data.SqlDbType.VarChar, 10));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtAccKind", System.Data.SqlDbType.VarChar, 10));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtOutlayYear", System.Data.SqlDbType.SmallInt));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtBizCode", System.Data.SqlDbType.VarChar, 10));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtPlanCode", System.Data.SqlDbType.VarChar, 20));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtOutlayCode", System.Data.SqlDbType.VarChar, 20));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtKind", System.Data.SqlDbType.VarChar, 1));
+            parSqlCm.Parameters.Add(new System.Data.SqlClient.SqlParameter("@parbgtMoney", System.Data.SqlDbType.Money));
+
+            DataTable objBudgetDT = (DataTable)ViewState["BudgetDT"];
+            for (int intRow = 0; intRow <= objBudgetDT.Rows.Count - 1; intRow++)
+            {
+                // Each parameter takes the column named after "@par".
+                foreach (System.Data.SqlClient.SqlParameter objParam in parSqlCm.Parameters)
+                {
+                    objParam.Value = objBudgetDT.Rows[intRow][objParam.ParameterName.Substring(4)];
+                }
+                parSqlCm.ExecuteNonQuery();
+            }
+            parSqlCm = null;
+        }
+
 
         private void UpdateDeletegbgtBudget(System.Data.SqlClient.SqlCommand parSqlCm, Int32 parYear=0, string parBgtNo=null, int parBgsNo=0)
         {
