@@ -333,7 +333,8 @@ namespace UI.Budget.Web
                         parDT.Rows[i]["bgtOutlayCode"] = "";
                 }
 
-
+                // The level-1 check runs over the distinct keys of the normalised rows.
+                objDT = objDataSet.SelectDistinct(parDT, new string[] { "bgtDepCode", "bgtWorkUnitNo", "bgtBgtSourceCode", "bgtAccKind", "bgtOutlayYear", "bgtBizCode", "bgtPlanCode", "bgtOutlayCode" });
                 intRow = objDT.Rows.Count - 1;
 
                 for (int i = 0; i <= intRow; i++)
@@ -384,6 +385,7 @@ namespace UI.Budget.Web
                 // 存檔
                 if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(msg, null, false) != 0)
                     MyWebTools.WebMsgBox.Show(msg);
+                msg = "";
             }
 
             bool OverVisaBgtAfterSave = true;
@@ -465,8 +467,7 @@ namespace UI.Budget.Web
                 }
             }
 
-            // msg still holds any limit-check text shown earlier, so a non-empty msg from either
-            // stage ends in an exception here, even after a message-box warning.
+            // A warning shown above was cleared, so only the flow-rule text ends in an exception here.
             if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(msg, null, false) != 0)
                 throw new Exception(msg);
         }
