@@ -1,6 +1,6 @@
 <%@ Page Language="C#" AutoEventWireup="true" CodeBehind="FrmBgtAdj.aspx.cs" Inherits="UI.Budget.Web.FrmBgtAdj" %>
 <html>
-<head><title>預算調整</title></head>
+<head><meta charset="utf-8" /><title>預算調整</title></head>
 <body>
 <form id="form1" runat="server">
 預算編號：<asp:Label ID="LBBudgetNo" runat="server" />
