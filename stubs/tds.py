@@ -75,16 +75,17 @@ def rpc_params(data, p):
         else:
             n = data[p + 2]
             raw, p = data[p + 3:p + 3 + n], p + 3 + n
+            if n == 8 and t == 0x6E:  # money sends its high half first
+                raw = raw[4:] + raw[:4]
             if n == 0:
                 v = None
             elif t == 0x6D:
                 v = struct.unpack('<d' if n == 8 else '<f', raw)[0]
-            elif t == 0x6E:  # money: high 4 bytes first
-                m = struct.unpack('<iI', raw) if n == 8 else (0, struct.unpack('<i', raw)[0])
-                v = Decimal(m[0] << 32 | m[1] if n == 8 else m[1]) / 10000
-                v = int(v) if v == int(v) else float(v)
             else:
                 v = int.from_bytes(raw, 'little', signed=True)
+                if t == 0x6E:
+                    v = Decimal(v) / 10000
+                    v = int(v) if v == int(v) else float(v)
         params.append((name[1:], v))
     return params[0][1], dict(params[2:])
 
@@ -100,7 +101,7 @@ class Handler(socketserver.BaseRequestHandler):
         return buf
 
     def send(self, data):
-        for i in range(0, max(len(data), 1), 4088):
+        for i in range(0, len(data), 4088):
             last = i + 4088 >= len(data)
             chunk = data[i:i + 4088]
             self.request.sendall(struct.pack('>BBHHBB', 4, last, len(chunk) + 8, 0, 1, 0) + chunk)
@@ -110,7 +111,7 @@ class Handler(socketserver.BaseRequestHandler):
                              detect_types=sqlite3.PARSE_DECLTYPES)
         try:
             while True:
-                kind, data = None, b''
+                data = b''
                 while True:
                     kind, status, length = struct.unpack('>BBH', self.recv(8)[:4])
                     data += self.recv(length - 8)
