@@ -5,4 +5,4 @@ src/bin/UI.Budget.Web.dll: $(SRC)
 	mcs -target:library -nowarn:618,219 -out:$@ -r:System.Web -r:System.Data -r:System.Configuration -r:Microsoft.VisualBasic $(SRC)
 
 test: src/bin/UI.Budget.Web.dll
-	python3 -m pytest -q tests
+	/usr/bin/python3 -m pytest -q tests
