@@ -212,21 +212,19 @@ namespace UI.Budget.Web
             // request. Only month rows that match a row in BudgetDT are inserted.
             DataTable objBudgetDT = (DataTable)ViewState["BudgetDT"];
             DataTable objMonthDT = (DataTable)ViewState["MonthDT"];
-            int booRow = objBudgetDT.Rows.Count - 1;
-            int intRow2 = -1;
-            for (intRow2 = 0; intRow2 <= booRow; intRow2++)
+            int intRow = objBudgetDT.Rows.Count - 1;
+            for (int intRow2 = 0; intRow2 <= intRow; intRow2++)
             {
                 // The filter is built by pasting in the row values, so bgtYear and bgtNo must be
                 // numeric. A budget row with no months inserts nothing.
                 objMonthDT.DefaultView.RowFilter = " bgtYear = "
                     + objBudgetDT.Rows[intRow2]["bgtYear"] + "  And bgtNo =" + objBudgetDT.Rows[intRow2]["bgtNo"] + "  ";
-                int intRow_ = -1;
-                for (intRow_ = 0; intRow_ <= objMonthDT.DefaultView.Count - 1; intRow_++)
+                for (int intMonthRow = 0; intMonthRow <= objMonthDT.DefaultView.Count - 1; intMonthRow++)
                 {
-                    parSqlCm.Parameters["@parbgtYear"].Value = objMonthDT.DefaultView[intRow_]["bgtYear"];
-                    parSqlCm.Parameters["@parbgtNo"].Value = objMonthDT.DefaultView[intRow_]["bgtNo"];
-                    parSqlCm.Parameters["@parbgtmMonth"].Value = objMonthDT.DefaultView[intRow_]["bgtmMonth"];
-                    parSqlCm.Parameters["@parbgtmMoney"].Value = objMonthDT.DefaultView[intRow_]["bgtmMoney"];
+                    parSqlCm.Parameters["@parbgtYear"].Value = objMonthDT.DefaultView[intMonthRow]["bgtYear"];
+                    parSqlCm.Parameters["@parbgtNo"].Value = objMonthDT.DefaultView[intMonthRow]["bgtNo"];
+                    parSqlCm.Parameters["@parbgtmMonth"].Value = objMonthDT.DefaultView[intMonthRow]["bgtmMonth"];
+                    parSqlCm.Parameters["@parbgtmMoney"].Value = objMonthDT.DefaultView[intMonthRow]["bgtmMoney"];
                     parSqlCm.ExecuteNonQuery();
                 }
             }
@@ -264,7 +262,7 @@ namespace UI.Budget.Web
         /// </summary>
         private void CheckOverBudgetAfterSave(System.Data.DataTable parDT, System.Data.SqlClient.SqlConnection parSqlCn, System.Data.SqlClient.SqlTransaction parSqlTrans)
         {
-            DataTable objDT = default(DataTable);
+            DataTable objDT = null;
             DB.Base.BIZ.DataSetHelper objDataSet = new DB.Base.BIZ.DataSetHelper();
             string msg = "";
             string _flowMsg = "";
