@@ -286,11 +286,11 @@ namespace UI.Budget.Web
                         Convert.ToString(objDT.Rows[i]["bgtPlanCode"] + ""), (int)Math.Round(Microsoft.VisualBasic.Conversion.Val(objDT.Rows[i]["bgtOutlayYear"] + "")), 
                         Convert.ToString(objDT.Rows[i]["bgtOutlayCode"] + ""), "", Convert.ToString(objDT.Rows[i]["bgtBgtSourceCode"] + ""), Convert.ToString(objDT.Rows[i]["bgtAccKind"] + ""), Convert.ToString(objDT.Rows[i]["bgtDepCode"] + ""), null, 0, false, false, parSqlCn, null, null, 0, parSqlTrans);
 
-                    // The VB string comparison treats null and "" as equal, so an empty or "OK"
-                    // result counts as a pass. Any other text is treated as a failure message.
-                    if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_flowMsg, null, false) != 0 && Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_flowMsg, "OK", false) != 0)
+                    // An empty or "OK" result counts as a pass. Any other text is treated as a
+                    // failure message.
+                    if (!string.IsNullOrEmpty(_flowMsg) && _flowMsg != "OK")
                     {
-                        if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_msg1, null, false) != 0)
+                        if (_msg1 != "")
                         {
                             _msg1 = _msg1 + "\r\n";
                         }
@@ -341,9 +341,9 @@ namespace UI.Budget.Web
                         Convert.ToString(objDT.Rows[i][ "bgtPlanCode"] + ""), (int)Math.Round(Microsoft.VisualBasic.Conversion.Val(objDT.Rows[i][ "bgtOutlayYear"] + "")), 
                         Convert.ToString(objDT.Rows[i][ "bgtOutlayCode"] + ""), null, Convert.ToString(objDT.Rows[i][ "bgtBgtSourceCode"] + ""), Convert.ToString(objDT.Rows[i][ "bgtAccKind"] + ""), Convert.ToString(objDT.Rows[i][ "bgtDepCode"] + ""), null, 0, false, false, parSqlCn, null, null, 0, parSqlTrans);
 
-                    if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_flowMsg, null, false) != 0 && Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_flowMsg, "OK", false) != 0)
+                    if (!string.IsNullOrEmpty(_flowMsg) && _flowMsg != "OK")
                     {
-                        if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_msg2, null, false) != 0)
+                        if (_msg2 != "")
                         {
                             _msg2 = _msg2 + "\r\n";
                         }
@@ -362,26 +362,23 @@ namespace UI.Budget.Web
             string OverBudgetMonthSaveFlag = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.Conversion.Val(System.Configuration.ConfigurationSettings.AppSettings["OverBudgetMonthSaveFlag"] + ""));
 
             msg = _msg1;
-            if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_msg2, null, false) != 0)
+            if (_msg2 != "")
             {
                 msg = msg + "\r\n" + _msg2;
             }
 
             // The save is blocked when a check failed and its own flag is "0". The exception
             // carries both message groups. Otherwise the save goes on and the text is only shown.
-            if ((Microsoft.VisualBasic.CompilerServices.Operators.CompareString(OverBudgetSaveFlag, "0", false) == 0 && 
-                Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_msg1, null, false) != 0) || 
-                (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(OverBudgetMonthSaveFlag, "0", false) == 0 && 
-                Microsoft.VisualBasic.CompilerServices.Operators.CompareString(_msg2, null, false) != 0))
+            if ((OverBudgetSaveFlag == "0" && _msg1 != "") || (OverBudgetMonthSaveFlag == "0" && _msg2 != ""))
             {
                 // 不存檔
-                if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(msg, null, false) != 0)
+                if (msg != "")
                     throw new Exception(msg);
             }
             else
             {
                 // 存檔
-                if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(msg, null, false) != 0)
+                if (msg != "")
                     MyWebTools.WebMsgBox.Show(msg);
                 msg = "";
             }
@@ -466,7 +463,7 @@ namespace UI.Budget.Web
             }
 
             // A warning shown above was cleared, so only the flow-rule text ends in an exception here.
-            if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(msg, null, false) != 0)
+            if (msg != "")
                 throw new Exception(msg);
         }
 
